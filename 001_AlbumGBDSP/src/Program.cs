@@ -18,6 +18,7 @@ namespace AlbumGBDSP
 
         private static void Main(string[] args)
 		{
+			Encoding.RegisterProvider( CodePagesEncodingProvider.Instance );
 			if( args.Length < 1 )
 			{
 				Console.WriteLine( "# GBDSP Album Maker #" );

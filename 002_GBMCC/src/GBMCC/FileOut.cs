@@ -376,9 +376,11 @@ namespace GBMCC
             {
                 // Samples must start on a 0x4000 bank boundary, so the song data is padded with
                 // zeros to the next multiple of 0x4000; with no samples no padding is written.
-                if ((Bin.Count % 0x4000 != 0) && (Program.PCMLIST.Count != 0))//not 16Kbyte-aligned pcm bind
+                // In a .gbc/.gb the bank also holds the 96 bytes of song info before the data.
+                int used = Bin.Count + ((MODE == "gbs") ? 0 : 96);
+                if ((used % 0x4000 != 0) && (Program.PCMLIST.Count != 0))//not 16Kbyte-aligned pcm bind
                 {
-                    for (int i = 0; i < 0x4000 - (Bin.Count % 0x4000); i++)
+                    for (int i = 0; i < 0x4000 - (used % 0x4000); i++)
                     {
                         fs.WriteByte(0x00);
                     }
