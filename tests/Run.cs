@@ -22,7 +22,8 @@ namespace Tests
 
         public static string Program(string dll, string dir, params string[] args)
         {
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true };
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
+            start.Environment["LANG"] = "C.UTF-8";
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
             foreach (string arg in args)
             {
