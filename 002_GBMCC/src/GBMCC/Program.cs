@@ -197,13 +197,13 @@ namespace GBMCC
             switch (m.Groups[1].Value.ToUpper())
             {
                 case "TITLE":
-                    SongInfoTitle = SongInfo(Str());
+                    SongInfoTitle = SongInfo(Enclosed('"', '"'));
                     break;
                 case "AUTHOR":
-                    SongInfoAuthor = SongInfo(Str());
+                    SongInfoAuthor = SongInfo(Enclosed('"', '"'));
                     break;
                 case "COPYRIGHT":
-                    SongInfoCopyright = SongInfo(Str());
+                    SongInfoCopyright = SongInfo(Enclosed('"', '"'));
                     break;
                 case "MODE":
                     gMODE = Num();
@@ -214,7 +214,7 @@ namespace GBMCC
                 case "@":
                     {
                         int n = Num();
-                        string hex = Regex.Replace(Body(), @"\s", "");
+                        string hex = Regex.Replace(Enclosed('{', '}'), @"\s", "");
                         if (!Regex.IsMatch(hex, "^[0-9A-Fa-f]{32}$"))
                         {
                             Fail("wave is not 32 hex digits.");
@@ -237,7 +237,7 @@ namespace GBMCC
                 case "PCM":
                     {
                         int n = Num();
-                        PCMDAT[n] = Wave(Path.Combine(dir, Str()));
+                        PCMDAT[n] = Wave(Path.Combine(dir, Enclosed('"', '"')));
                         PCMLOOP[n] = -1;
                         if (Skip())
                         {
@@ -265,26 +265,14 @@ namespace GBMCC
             return info;
         }
 
-        static string Str()
+        // The text between open and close: a "string" or a {body}.
+        static string Enclosed(char open, char close)
         {
-            Expect('"');
-            int end = src.IndexOf('"', pos);
+            Expect(open);
+            int end = src.IndexOf(close, pos);
             if (end < 0)
             {
-                Fail("'\"' expected.");
-            }
-            string text = src.Substring(pos, end - pos);
-            pos = end + 1;
-            return text;
-        }
-
-        static string Body()
-        {
-            Expect('{');
-            int end = src.IndexOf('}', pos);
-            if (end < 0)
-            {
-                Fail("'}' expected.");
+                Fail("'" + close + "' expected.");
             }
             string text = src.Substring(pos, end - pos);
             pos = end + 1;
@@ -297,7 +285,7 @@ namespace GBMCC
         {
             List<int> values = new List<int>();
             int loop = -1;
-            foreach (string v in Body().Replace("|", " | ").Split(new[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string v in Enclosed('{', '}').Replace("|", " | ").Split(new[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int n;
                 if (v == "|" && loop == -1)
