@@ -186,7 +186,7 @@ namespace AlbumGBDSP
 				DeleteNum = SongMax - 1;
 			}
 
-			if( SongMax <= DeleteNum )
+			if( DeleteNum < 0 || SongMax <= DeleteNum )
 			{
 				Console.WriteLine( "Invalid song number." );
 				return;
