@@ -1,9 +1,4 @@
 using System.Collections.Generic;
-using System.ComponentModel.Design;
-using System.Data.SqlTypes;
-using System.Diagnostics.Tracing;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 
 namespace GBMCC
 {
