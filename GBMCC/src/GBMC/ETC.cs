@@ -17,7 +17,7 @@ namespace GBMC
             for (int i = 16; i > 0; i--)
             {
                 divtabres = divtab(i);
-                Console.WriteLine("{0}% : {1}", (double)i / (double)16 * 100, divtabres.Length);
+                Console.WriteLine("{0}% : {1}", (double)i / 16 * 100, divtabres.Length);
                 int ti = 0;
                 int tj = 0;
                 // Entries 0 to 162 repeat the table from its start, wrapping to 0 whenever it runs
@@ -55,7 +55,7 @@ namespace GBMC
 
             // Level 16 gives step 1 and 64 values (0 to 63); level 8 gives step 2 and 32 values
             // (0, 2, up to 62).
-            double speed = (double)i / (double)dmax * 100;
+            double speed = (double)i / dmax * 100;
             double offset = 100 / speed;
             double current = 0;
             while (max > current)
