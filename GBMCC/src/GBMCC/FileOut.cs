@@ -67,7 +67,6 @@ namespace GBMCC
             int[] MODW_pos = new int[Program.MODWLIST.Count];
             int[] MODV_pos = new int[Program.MODVLIST.Count];
             int[] MODP_pos = new int[Program.MODPLIST.Count];
-            int PCM_count;
 
             //ヘッダ
             for (int i = 0; i < 8; i++)  //i=BANK
@@ -253,8 +252,7 @@ namespace GBMCC
             //plist sr(f)
             header[28] = (byte)Program.gFRQ;
             //plist leg(b) -+1 (true=0,false=1)
-            PCM_count = 0x01 + Program.PCMLIST.Count;
-            header[29] = (byte)PCM_count;
+            header[29] = (byte)(0x01 + Program.PCMLIST.Count);
             //Direction(j)
             header[30] = (byte)Program.DIR1;
             header[31] = 0;
@@ -406,7 +404,7 @@ namespace GBMCC
             fs.Close();
             if (MODE == "gbc" || MODE == "gb") { FixRom(DstFileName + ext); }
 
-            Console.WriteLine(string.Format("[{0}] is successfully compiled.\n", Path.GetFileName(DstFileName + ext)));
+            Console.WriteLine("[{0}] is successfully compiled.\n", Path.GetFileName(DstFileName + ext));
         }
 
         public static void FixRom(string File_Name)
