@@ -415,32 +415,32 @@ namespace GBMCC
             FileInfo Size = new FileInfo(File_Name);
             // The size table is indexed by the code written to 0x148: code n means 0x8000 << n
             // bytes, so 0x20000 is code 2.
-            long[] R_02h = { 0x08000, 0x10000, 0x20000, 0x40000, 0x80000, 0x100000, 0x0200000, 0x400000, 0x800000 };
+            long[] RomSizeList = { 0x08000, 0x10000, 0x20000, 0x40000, 0x80000, 0x100000, 0x0200000, 0x400000, 0x800000 };
             if (Size.Length > 0x800000) { return; }
             byte[] BinaryData = System.IO.File.ReadAllBytes(File_Name);
 
             //0x0148 ROMサイズフラグ
-            int No_02h = 0;
+            int ID = 0;
             long FileSize = Size.Length;
             if (FileSize <= 0x800000)
-                No_02h = 8;
+                ID = 8;
             if (FileSize <= 0x400000)
-                No_02h = 7;
+                ID = 7;
             if (FileSize <= 0x200000)
-                No_02h = 6;
+                ID = 6;
             if (FileSize <= 0x100000)
-                No_02h = 5;
+                ID = 5;
             if (FileSize <= 0x080000)
-                No_02h = 4;
+                ID = 4;
             if (FileSize <= 0x040000)
-                No_02h = 3;
+                ID = 3;
             if (FileSize <= 0x020000)
-                No_02h = 2;
+                ID = 2;
             if (FileSize <= 0x010000)
-                No_02h = 1;
+                ID = 1;
             if (FileSize <= 0x008000)
-                No_02h = 0;
-            BinaryData[0x148] = (byte)No_02h;
+                ID = 0;
+            BinaryData[0x148] = (byte)ID;
 
             //0x014D ヘッダ・チェックサム
             int Sum = 0;
@@ -469,7 +469,7 @@ namespace GBMCC
             NewBinData = BinaryData.ToList();
             // The image is padded with 0xFF up to the size chosen above, and the checksum is taken
             // over the padded length.
-            for (int i = 0; i < (R_02h[No_02h] - FileSize); i++)
+            for (int i = 0; i < (RomSizeList[ID] - FileSize); i++)
             {
                 NewBinData.Add(0xFF);
             }
@@ -477,7 +477,7 @@ namespace GBMCC
             //0x014E-0x014F チェックサムを再計算
             ulong Sum2;
             Sum2 = 0;
-            for (int Adrs = 0; Adrs < R_02h[No_02h]; Adrs++)
+            for (int Adrs = 0; Adrs < RomSizeList[ID]; Adrs++)
                 Sum2 = Sum2 + NewBinData[Adrs];
 
             // The global checksum is stored high byte first, keeping only the low 16 bits of the
